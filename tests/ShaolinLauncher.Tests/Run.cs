@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace ShaolinLauncher.Tests
+{
+    /// <summary>Runs the built launcher and the stand-ins in stubs/ the way the README does.</summary>
+    static class Run
+    {
+        public static readonly string Root = FindRoot();
+
+        static string FindRoot()
+        {
+            string d = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(d, "stubs"))) d = Path.GetDirectoryName(d.TrimEnd('/'));
+            return d;
+        }
+
+        public static string Temp()
+        {
+            string d = Path.Combine(Path.GetTempPath(), "shaolin-" + Guid.NewGuid().ToString("N").Substring(0, 10));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+
+        /// <summary>A copy of the built launcher in a new folder, beside a launcher.ini of these lines.</summary>
+        public static string Launcher(params string[] ini)
+        {
+            string dir = Temp();
+            File.Copy(typeof(Updater).Assembly.Location, Path.Combine(dir, "ShaolinLauncher.exe"));
+            File.WriteAllLines(Path.Combine(dir, "launcher.ini"), ini);
+            return dir;
+        }
+
+        /// <summary>Runs the launcher in dir under Mono and returns its exit code.</summary>
+        public static int Exe(string dir, string args, Dictionary<string, string> env = null)
+        {
+            using (Process p = Start("mono", "\"" + Path.Combine(dir, "ShaolinLauncher.exe") + "\" " + args, dir, env))
+            {
+                if (!p.WaitForExit(120000)) { p.Kill(); throw new TimeoutException(args); }
+                return p.ExitCode;
+            }
+        }
+
+        public static Process Start(string file, string args, string cwd, Dictionary<string, string> env = null)
+        {
+            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, WorkingDirectory = cwd };
+            if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
+            return Process.Start(psi);
+        }
+
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public static void WaitForPort(int port)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                try { using (new TcpClient("127.0.0.1", port)) return; }
+                catch (SocketException) { Thread.Sleep(100); }
+            }
+            throw new TimeoutException("nothing listens on " + port);
+        }
+
+        public static string Log(string dir)
+        {
+            string f = Path.Combine(dir, "launcher.log");
+            return File.Exists(f) ? File.ReadAllText(f) : "";
+        }
+    }
+
+    /// <summary>stubs/update-server serving a folder; the files are written before it starts.</summary>
+    sealed class UpdateServer : IDisposable
+    {
+        public readonly string Folder = Run.Temp();
+        public string Url;
+        Process server;
+
+        public UpdateServer(string version, params string[] pathsAndTexts)
+        {
+            for (int i = 0; i < pathsAndTexts.Length; i += 2) Put(pathsAndTexts[i], pathsAndTexts[i + 1]);
+            int port = Run.FreePort();
+            server = Run.Start("bash", "\"" + Path.Combine(Run.Root, "stubs", "update-server") + "\" \"" + Folder + "\" " + port + " " + version, Folder);
+            Run.WaitForPort(port);
+            Url = "http://127.0.0.1:" + port + "/";
+        }
+
+        public void Put(string path, string text)
+        {
+            string f = Path.Combine(Folder, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(f));
+            File.WriteAllText(f, text);
+        }
+
+        public void Dispose() { try { server.Kill(); } catch (Exception) { } server.Dispose(); }
+    }
+}
