@@ -12,12 +12,25 @@ namespace ShaolinLauncher.Tests
     static class Run
     {
         public static readonly string Root = FindRoot();
+        // stubs/install-stubs run once; each launcher copy takes its config and Locale Emulator files.
+        static readonly string Stubs = InstallStubs();
 
         static string FindRoot()
         {
             string d = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(d, "stubs"))) d = Path.GetDirectoryName(d.TrimEnd('/'));
             return d;
+        }
+
+        static string InstallStubs()
+        {
+            string dir = Temp();
+            using (Process p = Start("bash", "\"" + Path.Combine(Root, "stubs", "install-stubs") + "\" \"" + dir + "\"", dir))
+            {
+                p.WaitForExit();
+                if (p.ExitCode != 0) throw new InvalidOperationException("stubs/install-stubs failed");
+            }
+            return dir;
         }
 
         public static string Temp()
@@ -27,11 +40,16 @@ namespace ShaolinLauncher.Tests
             return d;
         }
 
-        /// <summary>A copy of the built launcher in a new folder, beside a launcher.ini of these lines.</summary>
+        /// <summary>
+        /// A copy of the built launcher in a new folder with the Windows and Locale Emulator
+        /// stand-ins beside it, and a launcher.ini of these lines.
+        /// </summary>
         public static string Launcher(params string[] ini)
         {
             string dir = Temp();
             File.Copy(typeof(Updater).Assembly.Location, Path.Combine(dir, "ShaolinLauncher.exe"));
+            foreach (string f in new[] { "ShaolinLauncher.exe.config", "LoaderDll.dll", "LocaleEmulator.dll" })
+                File.Copy(Path.Combine(Stubs, f), Path.Combine(dir, f));
             File.WriteAllLines(Path.Combine(dir, "launcher.ini"), ini);
             return dir;
         }
@@ -86,14 +104,25 @@ namespace ShaolinLauncher.Tests
         public string Url;
         Process server;
 
+        readonly string version;
+
         public UpdateServer(string version, params string[] pathsAndTexts)
         {
+            this.version = version;
             for (int i = 0; i < pathsAndTexts.Length; i += 2) Put(pathsAndTexts[i], pathsAndTexts[i + 1]);
+            Start();
+        }
+
+        void Start()
+        {
             int port = Run.FreePort();
             server = Run.Start("bash", "\"" + Path.Combine(Run.Root, "stubs", "update-server") + "\" \"" + Folder + "\" " + port + " " + version, Folder);
             Run.WaitForPort(port);
             Url = "http://127.0.0.1:" + port + "/";
         }
+
+        /// <summary>Writes the manifest again for files added since, on a new port.</summary>
+        public void Restart() { Dispose(); Start(); }
 
         public void Put(string path, string text)
         {
@@ -102,6 +131,6 @@ namespace ShaolinLauncher.Tests
             File.WriteAllText(f, text);
         }
 
-        public void Dispose() { try { server.Kill(); } catch (Exception) { } server.Dispose(); }
+        public void Dispose() { try { server.Kill(); server.WaitForExit(); } catch (Exception) { } server.Dispose(); }
     }
 }

@@ -1,0 +1,84 @@
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
+
+namespace ShaolinLauncher.Tests
+{
+    /// <summary>The windows, under the X display that the README's test command starts.</summary>
+    public class WindowTests
+    {
+        [Fact]
+        public void PreviewScreenshotShowsTheWindowAsOnScreen()
+        {
+            string dir = Run.Launcher();
+            string shot = Path.Combine(dir, "shot.png");
+            Assert.Equal(0, Run.Exe(dir, "--preview ready --screenshot \"" + shot + "\""));
+            using (var png = new Bitmap(shot))
+            {
+                Assert.Equal(new Size(1000, 640), png.Size);
+                // The gold start button and the dark bottom panel.
+                Assert.Equal(Palette.Gold.ToArgb(), png.GetPixel(745, 505).ToArgb());
+                Assert.Equal(Palette.Dark.ToArgb(), png.GetPixel(600, 630).ToArgb());
+            }
+        }
+
+        [Fact]
+        public void WindowUpdatesTheClientThenSavesItsScreenshot()
+        {
+            using (var srv = new UpdateServer("9", "Data/a.pak", "pak"))
+            {
+                string client = Run.Temp();
+                File.WriteAllText(Path.Combine(client, "ShaoLin.exe"), "");
+                string dir = Run.Launcher("client=" + client, "update_url=" + srv.Url);
+                Assert.Equal(0, Run.Exe(dir, "--screenshot shot.png"));
+                Assert.Equal("pak", File.ReadAllText(Path.Combine(client, "Data", "a.pak")));
+                Assert.True(File.Exists(Path.Combine(dir, "shot.png")));
+            }
+        }
+
+        [Fact]
+        public void ALauncherInTheManifestReplacesItselfAndRestarts()
+        {
+            string dir = Run.Launcher();
+            using (var srv = new UpdateServer(""))
+            {
+                byte[] exe = File.ReadAllBytes(Path.Combine(dir, "ShaolinLauncher.exe"));
+                File.WriteAllBytes(Path.Combine(srv.Folder, "ShaolinLauncher.exe"), exe);
+                using (var f = File.Open(Path.Combine(srv.Folder, "ShaolinLauncher.exe"), FileMode.Append)) f.WriteByte(0);
+                srv.Restart();
+                File.WriteAllText(Path.Combine(dir, "launcher.ini"), "update_url=" + srv.Url);
+                File.WriteAllText(Path.Combine(dir, "ShaoLin.exe"), "");
+                try
+                {
+                    Assert.Equal(0, Run.Exe(dir, ""));
+                    Assert.Equal(exe.Length + 1, new FileInfo(Path.Combine(dir, "ShaolinLauncher.exe")).Length);
+                    // The new copy starts, deletes the ".old" copy and checks the manifest again.
+                    for (int i = 0; i < 100 && Regex.Matches(Run.Log(dir), "manifest").Count < 2; i++) Thread.Sleep(200);
+                    Assert.Equal(2, Regex.Matches(Run.Log(dir), "manifest").Count);
+                    Assert.False(File.Exists(Path.Combine(dir, "ShaolinLauncher.exe.old")));
+                }
+                finally { Run.Start("pkill", "-f " + dir, dir).WaitForExit(); }
+            }
+        }
+
+        [Theory]
+        [InlineData("locale=on", null, null, "le")]
+        [InlineData("", "zh_TW.BIG5", null, "system")]
+        [InlineData("", null, "ShaoLin.exe.manifest", "manifest")]
+        [InlineData("", null, null, "le")]
+        [InlineData("", null, "-LocaleEmulator.dll", "none")]
+        [InlineData("locale=off", null, null, "none")]
+        public void RouteFollowsTheSettingTheCodePageTheManifestAndTheLoader(string ini, string locale, string file, string route)
+        {
+            string dir = Run.Launcher(ini);
+            if (file == "ShaoLin.exe.manifest") File.WriteAllText(Path.Combine(dir, file), "<windowsSettings><activeCodePage>Big5</activeCodePage></windowsSettings>");
+            if (file == "-LocaleEmulator.dll") File.Delete(Path.Combine(dir, "LocaleEmulator.dll"));
+            var env = new Dictionary<string, string> { { "LANG", "C.UTF-8" }, { "LC_ALL", locale ?? "" } };
+            Assert.Equal(1, Run.Exe(dir, "--probe probe.txt", env));
+            Assert.Contains("codepage\t" + route + "\r\n", File.ReadAllText(Path.Combine(dir, "probe.txt")));
+        }
+    }
+}
