@@ -133,4 +133,35 @@ namespace ShaolinLauncher.Tests
 
         public void Dispose() { try { server.Kill(); server.WaitForExit(); } catch (Exception) { } server.Dispose(); }
     }
+
+    /// <summary>stubs/GameServers on free ports: a patch server with two zones and their masters.</summary>
+    sealed class GameServers : IDisposable
+    {
+        public readonly int Patch = Run.FreePort(), Master1 = Run.FreePort(), Master2 = Run.FreePort();
+        readonly Process server;
+
+        public GameServers()
+        {
+            string data = Path.Combine(Run.Temp(), "servers.txt");
+            File.WriteAllText(data, "patch " + Patch + "\nzone 一區 127.0.0.1 " + Master1 + "\nzone 二區 127.0.0.1 " + Master2
+                + "\nserver " + Master1 + " 001一區伺服器 127.0.0.1 38888 18\nserver " + Master1 + " 002一區伺服器 127.0.0.1 38889 72"
+                + "\nserver " + Master2 + " 001二區伺服器 127.0.0.1 38890 96\n");
+            string exe = Path.Combine(Run.Root, "stubs", "GameServers", "bin", "Debug", "net48", "GameServers.exe");
+            server = Run.Start("mono", "\"" + exe + "\" \"" + data + "\"", Run.Root);
+            Run.WaitForPort(Patch);
+            Run.WaitForPort(Master1);
+            Run.WaitForPort(Master2);
+        }
+
+        /// <summary>A client folder with the stand-in game and a patchlist.ini naming the patch server.</summary>
+        public string Client(int patchPort)
+        {
+            string dir = Run.Temp();
+            File.Copy(Path.Combine(Run.Root, "stubs", "ShaoLin.exe"), Path.Combine(dir, "ShaoLin.exe"));
+            File.WriteAllText(Path.Combine(dir, "patchlist.ini"), "本機,127.0.0.1," + patchPort + "\r\n", Enc.Big5);
+            return dir;
+        }
+
+        public void Dispose() { try { server.Kill(); server.WaitForExit(); } catch (Exception) { } server.Dispose(); }
+    }
 }
