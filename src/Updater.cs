@@ -77,8 +77,9 @@ namespace ShaolinLauncher
             foreach (Entry e in stale) total += e.Size;
             for (int i = 0; i < stale.Count; i++)
             {
-                Tell("正在下載更新 " + (i + 1) + " / " + stale.Count + "：" + stale[i].Path, 0.30 + 0.70 * (total > 0 ? (double)done / total : (double)i / stale.Count));
-                Download(stale[i]);
+                string text = "正在下載更新 " + (i + 1) + " / " + stale.Count + "：" + stale[i].Path;
+                double share = (double)i / stale.Count;
+                Download(stale[i], got => Tell(text, 0.30 + 0.70 * (total > 0 ? (double)(done + got) / total : share)));
                 done += stale[i].Size;
             }
             Tell("所有檔案已是最新版本，祝你遊戲愉快！", 1);
@@ -102,14 +103,29 @@ namespace ShaolinLauncher
         /// <summary>
         /// Downloads to a temporary file beside the target and checks it before it replaces the
         /// target. The running launcher is moved to ".old" first, since it cannot be overwritten.
+        /// progress gets the bytes received so far, at the start and after each MiB.
         /// </summary>
-        void Download(Entry e)
+        void Download(Entry e, Action<long> progress)
         {
             string path = Target(e);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             string temp = path + ".part";
-            using (var web = new WebClient())
-                web.DownloadFile(Url + string.Join("/", Array.ConvertAll(e.Path.Split('/'), Uri.EscapeDataString)), temp);
+            progress(0);
+            WebRequest request = WebRequest.Create(Url + string.Join("/", Array.ConvertAll(e.Path.Split('/'), Uri.EscapeDataString)));
+            using (WebResponse response = request.GetResponse())
+            using (Stream from = response.GetResponseStream())
+            using (FileStream to = File.Create(temp))
+            {
+                var buffer = new byte[65536];
+                long got = 0;
+                int n;
+                while ((n = from.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    to.Write(buffer, 0, n);
+                    if ((got + n) >> 20 != got >> 20) progress(got + n);
+                    got += n;
+                }
+            }
             if (new FileInfo(temp).Length != e.Size || Sha256(temp) != e.Hash)
             {
                 File.Delete(temp);
