@@ -67,28 +67,34 @@ namespace ShaolinLauncher.Tests
         }
 
         [Fact]
-        public void StartGameSavesTheChoicesStartsTheGameAndCloses()
+        public void StartGameSavesTheChoicesStartsTheGameAndClosesButStaysOpenWhenTheStartFails()
         {
             using (var gs = new GameServers())
             {
                 string client = gs.Client(gs.Patch);
+                string game = Path.Combine(client, "ShaoLin.exe");
                 string dir = Run.Launcher("client=" + client, "locale=off");
                 new LoginCfg { Zone = "二區", Server = "1二區伺服器", FullScreen = true }.Save(client);
+                Run.Start("chmod", "-x \"" + game + "\"", dir).WaitForExit();
                 using (Process p = Run.Start("mono", "\"" + Path.Combine(dir, "ShaolinLauncher.exe") + "\"", dir))
                 {
-                    // 「開始遊戲」 is clicked until the saved zone's server is listed and the window
-                    // closes; the window is centred at 1000 x 640 on the README's 1280 x 800 screen.
+                    // 「開始遊戲」 is clicked until the saved zone's server is listed and the start is
+                    // tried; the window is centred at 1000 x 640 on the README's 1280 x 800 screen.
                     var work = Screen.PrimaryScreen.WorkingArea;
                     string at = (work.Left + (work.Width - 1000) / 2 + 848) + " " + (work.Top + (work.Height - 640) / 2 + 528);
-                    for (int i = 0; i < 30 && !p.HasExited; i++)
+                    for (int i = 0; i < 30 && !Run.Log(client).Contains("start failed: "); i++)
                     {
                         Run.Start("xdotool", "mousemove " + at + " click 1", dir).WaitForExit();
-                        p.WaitForExit(1000);
+                        Thread.Sleep(1000);
                     }
-                    Assert.True(p.HasExited);
+                    Assert.Contains("start failed: ", Run.Log(client));
+                    Assert.False(p.HasExited);
+
+                    Run.Start("chmod", "+x \"" + game + "\"", dir).WaitForExit();
+                    Run.Start("xdotool", "mousemove " + at + " click 1", dir).WaitForExit();
+                    Assert.True(p.WaitForExit(20000));
                 }
-                string game = Record(client);
-                Assert.Contains("arg 38890\narg -f\narg -r\narg 800x600\narg -s\narg ", game);
+                Assert.Contains("arg 38890\narg -f\narg -r\narg 800x600\narg -s\narg ", Record(client));
                 var cfg = LoginCfg.Load(client);
                 Assert.Equal("二區", cfg.Zone);
                 Assert.Equal("1二區伺服器", cfg.Server);

@@ -5,6 +5,9 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
+// One window at a time: the tests click at screen positions.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ShaolinLauncher.Tests
 {
     /// <summary>The windows, under the X display that the README's test command starts.</summary>
@@ -19,8 +22,8 @@ namespace ShaolinLauncher.Tests
             using (var png = new Bitmap(shot))
             {
                 Assert.Equal(new Size(1000, 640), png.Size);
-                // The gold start button and the dark bottom panel.
-                Assert.Equal(Palette.Gold.ToArgb(), png.GetPixel(745, 505).ToArgb());
+                // The gold start button (lighter under the pointer) and the dark bottom panel.
+                Assert.Contains(png.GetPixel(745, 505).ToArgb(), new[] { Palette.Gold.ToArgb(), Palette.GoldLight.ToArgb() });
                 Assert.Equal(Palette.Dark.ToArgb(), png.GetPixel(600, 630).ToArgb());
             }
         }
