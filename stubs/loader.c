@@ -92,6 +92,13 @@ uint32_t LeCreateProcess(void *leb, const uint16_t *application, const uint16_t 
     int fds[2];
     if (pipe2(fds, O_CLOEXEC) != 0) return 0x80070000 | errno;
     pid_t pid = fork();
+    if (pid < 0)
+    {
+        int e = errno;
+        close(fds[0]);
+        close(fds[1]);
+        return 0x80070000 | e;
+    }
     if (pid == 0)
     {
         close(fds[0]);
@@ -103,8 +110,7 @@ uint32_t LeCreateProcess(void *leb, const uint16_t *application, const uint16_t 
     }
     close(fds[1]);
     int e = 0;
-    ssize_t got = pid < 0 ? -1 : read(fds[0], &e, sizeof e);
-    if (pid < 0) e = errno;
+    ssize_t got = read(fds[0], &e, sizeof e);
     close(fds[0]);
     if (got != 0) return 0x80070000 | (e & 0xFFFF);
     memset(info, 0, sizeof *info);
