@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Windows.Forms;
 
 namespace ShaolinLauncher.Tests
 {
@@ -69,6 +70,17 @@ namespace ShaolinLauncher.Tests
             var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, WorkingDirectory = cwd };
             if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
             return Process.Start(psi);
+        }
+
+        /// <summary>
+        /// Clicks at a design position of the window, which is centred at 1000 x 640 on the
+        /// README's 1280 x 800 screen, then sends the xdotool key and type commands given.
+        /// </summary>
+        public static void Click(int x, int y, string then = "")
+        {
+            var work = Screen.PrimaryScreen.WorkingArea;
+            string at = (work.Left + (work.Width - 1000) / 2 + x) + " " + (work.Top + (work.Height - 640) / 2 + y);
+            Start("xdotool", "mousemove " + at + " click 1 " + then, Root).WaitForExit();
         }
 
         public static int FreePort()

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
-using System.Windows.Forms;
 using System.Threading;
 using Xunit;
 
@@ -79,19 +78,17 @@ namespace ShaolinLauncher.Tests
                 using (Process p = Run.Start("mono", "\"" + Path.Combine(dir, "ShaolinLauncher.exe") + "\"", dir))
                 {
                     // 「開始遊戲」 is clicked until the saved zone's server is listed and the start is
-                    // tried; the window is centred at 1000 x 640 on the README's 1280 x 800 screen.
-                    var work = Screen.PrimaryScreen.WorkingArea;
-                    string at = (work.Left + (work.Width - 1000) / 2 + 848) + " " + (work.Top + (work.Height - 640) / 2 + 528);
+                    // tried.
                     for (int i = 0; i < 30 && !Run.Log(client).Contains("start failed: "); i++)
                     {
-                        Run.Start("xdotool", "mousemove " + at + " click 1", dir).WaitForExit();
+                        Run.Click(848, 528);
                         Thread.Sleep(1000);
                     }
                     Assert.Contains("start failed: ", Run.Log(client));
                     Assert.False(p.HasExited);
 
                     Run.Start("chmod", "+x \"" + game + "\"", dir).WaitForExit();
-                    Run.Start("xdotool", "mousemove " + at + " click 1", dir).WaitForExit();
+                    Run.Click(848, 528);
                     Assert.True(p.WaitForExit(20000));
                 }
                 Assert.Contains("arg 38890\narg -f\narg -r\narg 800x600\narg -s\narg ", Record(client));

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -64,6 +66,61 @@ namespace ShaolinLauncher.Tests
                     Assert.False(File.Exists(Path.Combine(dir, "ShaolinLauncher.exe.old")));
                 }
                 finally { Run.Start("pkill", "-f " + dir, dir).WaitForExit(); }
+            }
+        }
+
+        [Fact]
+        public void GameFolderOpensTheClientFolderInTheShell()
+        {
+            string client = Run.Temp();
+            File.WriteAllText(Path.Combine(client, "ShaoLin.exe"), "");
+            string dir = Run.Launcher("client=" + client);
+            string log = Path.Combine(dir, "explorer.log");
+            var env = new Dictionary<string, string> { { "PATH", Path.Combine(Run.Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH") }, { "EXPLORER_LOG", log } };
+            using (Process p = Run.Start("mono", "\"" + Path.Combine(dir, "ShaolinLauncher.exe") + "\"", dir, env))
+            {
+                // 「遊戲資料夾」 is clicked until the window is up and the shell has been started.
+                for (int i = 0; i < 30 && !File.Exists(log); i++)
+                {
+                    Run.Click(907, 581);
+                    Thread.Sleep(1000);
+                }
+                p.Kill();
+            }
+            Assert.Equal(client, File.ReadAllLines(log)[0]);
+        }
+
+        [Fact]
+        public void InstallWindowInstallsIntoTheTypedFolderThenStartsTheInstalledLauncher()
+        {
+            using (var srv = new UpdateServer("", "ShaoLin.exe", "game", "Data/a.pak", "pak"))
+            {
+                string from = Run.Launcher("update_url=" + srv.Url);
+                string target = Path.Combine(Run.Temp(), "Shaolin");
+                var env = new Dictionary<string, string> { { "HOME", Run.Temp() } };
+                using (Process p = Run.Start("mono", "\"" + Path.Combine(from, "ShaolinLauncher.exe") + "\"", from, env))
+                {
+                    // The window has shown once it has read the manifest for the game's size.
+                    for (int i = 0; i < 100 && !Run.Log(from).Contains("manifest"); i++) Thread.Sleep(200);
+                    Run.Click(200, 354, "key End key --repeat 20 BackSpace type \"" + target + "\"");
+                    Run.Click(848, 528);
+                    Assert.True(p.WaitForExit(30000));
+                }
+                try
+                {
+                    foreach (string f in new[] { "ShaolinLauncher.exe", "launcher.ini", "ShaoLin.exe", "Data/a.pak" })
+                        Assert.True(File.Exists(Path.Combine(target, f)), f);
+                    int running = 1;
+                    for (int i = 0; i < 50 && running != 0; i++)
+                    {
+                        Process pgrep = Run.Start("pgrep", "-f \"" + target + "/ShaolinLauncher.exe\"", from);
+                        pgrep.WaitForExit();
+                        running = pgrep.ExitCode;
+                        Thread.Sleep(200);
+                    }
+                    Assert.Equal(0, running);
+                }
+                finally { Run.Start("pkill", "-f " + target, from).WaitForExit(); }
             }
         }
 
