@@ -58,11 +58,17 @@ namespace ShaolinLauncher.Tests
         /// <summary>Runs the launcher in dir under Mono and returns its exit code.</summary>
         public static int Exe(string dir, string args, Dictionary<string, string> env = null)
         {
-            using (Process p = Start("mono", "\"" + Path.Combine(dir, "ShaolinLauncher.exe") + "\" " + args, dir, env))
+            using (Process p = Open(dir, args, env))
             {
                 if (!p.WaitForExit(120000)) { p.Kill(); throw new TimeoutException(args); }
                 return p.ExitCode;
             }
+        }
+
+        /// <summary>Starts the launcher in dir under Mono, in its own folder.</summary>
+        public static Process Open(string dir, string args = "", Dictionary<string, string> env = null)
+        {
+            return Start("mono", "\"" + Path.Combine(dir, "ShaolinLauncher.exe") + "\" " + args, dir, env);
         }
 
         public static Process Start(string file, string args, string cwd, Dictionary<string, string> env = null)

@@ -75,7 +75,7 @@ namespace ShaolinLauncher.Tests
                 string dir = Run.Launcher("client=" + client, "locale=off");
                 new LoginCfg { Zone = "二區", Server = "1二區伺服器", FullScreen = true }.Save(client);
                 Run.Start("chmod", "-x \"" + game + "\"", dir).WaitForExit();
-                using (Process p = Run.Start("mono", "\"" + Path.Combine(dir, "ShaolinLauncher.exe") + "\"", dir))
+                using (Process p = Run.Open(dir))
                 {
                     // 「開始遊戲」 is clicked until the saved zone's server is listed and the start is
                     // tried.

@@ -77,7 +77,7 @@ namespace ShaolinLauncher.Tests
             string dir = Run.Launcher("client=" + client);
             string log = Path.Combine(dir, "explorer.log");
             var env = new Dictionary<string, string> { { "PATH", Path.Combine(Run.Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH") }, { "EXPLORER_LOG", log } };
-            using (Process p = Run.Start("mono", "\"" + Path.Combine(dir, "ShaolinLauncher.exe") + "\"", dir, env))
+            using (Process p = Run.Open(dir, "", env))
             {
                 // 「遊戲資料夾」 is clicked until the window is up and the shell has been started.
                 for (int i = 0; i < 30 && !File.Exists(log); i++)
@@ -98,7 +98,7 @@ namespace ShaolinLauncher.Tests
                 string from = Run.Launcher("update_url=" + srv.Url);
                 string target = Path.Combine(Run.Temp(), "Shaolin");
                 var env = new Dictionary<string, string> { { "HOME", Run.Temp() } };
-                using (Process p = Run.Start("mono", "\"" + Path.Combine(from, "ShaolinLauncher.exe") + "\"", from, env))
+                using (Process p = Run.Open(from, "", env))
                 {
                     // The window has shown once it has read the manifest for the game's size.
                     for (int i = 0; i < 100 && !Run.Log(from).Contains("manifest"); i++) Thread.Sleep(200);
