@@ -420,10 +420,10 @@ namespace ShaolinLauncher
             using (Pen border = new Pen(Color.FromArgb(70, Palette.Gold))) g.DrawRectangle(border, card);
             DrawText(g, title, FontName, 15, FontStyle.Bold, Palette.GoldLight, card.X + 16, card.Y + 8);
             // A tag that is not one of the fixed labels, such as a single zone's name, is drawn
-            // beside the title. The fixed labels are hidden when the zone picker or refresh button
-            // occupies that corner.
+            // beside the title. The server card's fixed label is hidden when the zone picker or
+            // refresh button occupies that corner.
             if (tag != "SERVER" && tag != "NEWS" && tag != "INSTALL") { DrawText(g, tag, FontName, 12, FontStyle.Regular, Palette.Muted, card.X + 112, card.Y + 11); return; }
-            if (zoneBox.Visible) return;
+            if (tag == "SERVER" && zoneBox.Visible) return;
             if (tag == "SERVER" && refresh.Visible) return;
             DrawText(g, tag, "Segoe UI", 9, FontStyle.Regular, Palette.Muted, card.Right - 58, card.Y + 13);
         }

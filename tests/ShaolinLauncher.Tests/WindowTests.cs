@@ -34,13 +34,28 @@ namespace ShaolinLauncher.Tests
         public void WindowUpdatesTheClientThenSavesItsScreenshot()
         {
             using (var srv = new UpdateServer("9", "Data/a.pak", "pak"))
+            using (var gs = new GameServers())
             {
-                string client = Run.Temp();
-                File.WriteAllText(Path.Combine(client, "ShaoLin.exe"), "");
+                string client = gs.Client(gs.Patch);
                 string dir = Run.Launcher("client=" + client, "update_url=" + srv.Url);
-                Assert.Equal(0, Run.Exe(dir, "--screenshot shot.png"));
+                using (Process p = Run.Open(dir, "--screenshot shot.png"))
+                {
+                    // Once the two zones show the picker, the window is hidden and shown again,
+                    // so the whole of it is drawn anew before the shot.
+                    for (int i = 0; i < 100 && !Run.Log(client).Contains("zones from"); i++) Thread.Sleep(100);
+                    Thread.Sleep(500);
+                    Run.Start("xdotool", "search --maxdepth 1 --onlyvisible --name . windowunmap --sync %1 windowmap --sync %1", dir).WaitForExit();
+                    Assert.True(p.WaitForExit(30000));
+                    Assert.Equal(0, p.ExitCode);
+                }
                 Assert.Equal("pak", File.ReadAllText(Path.Combine(client, "Data", "a.pak")));
-                Assert.True(File.Exists(Path.Combine(dir, "shot.png")));
+                using (var png = new Bitmap(Path.Combine(dir, "shot.png")))
+                {
+                    // The news card keeps its NEWS tag while the zone picker is shown.
+                    bool tag = false;
+                    for (int x = 382; x < 422; x++) for (int y = 212; y < 226; y++) tag |= png.GetPixel(x, y).ToArgb() == Palette.Muted.ToArgb();
+                    Assert.True(tag);
+                }
             }
         }
 
