@@ -423,8 +423,7 @@ namespace ShaolinLauncher
             // beside the title. The server card's fixed label is hidden when the zone picker or
             // refresh button occupies that corner.
             if (tag != "SERVER" && tag != "NEWS" && tag != "INSTALL") { DrawText(g, tag, FontName, 12, FontStyle.Regular, Palette.Muted, card.X + 112, card.Y + 11); return; }
-            if (tag == "SERVER" && zoneBox.Visible) return;
-            if (tag == "SERVER" && refresh.Visible) return;
+            if (tag == "SERVER" && (zoneBox.Visible || refresh.Visible)) return;
             DrawText(g, tag, "Segoe UI", 9, FontStyle.Regular, Palette.Muted, card.Right - 58, card.Y + 13);
         }
 
