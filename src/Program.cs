@@ -19,6 +19,14 @@ namespace ShaolinLauncher
         [STAThread]
         private static int Main(string[] args)
         {
+            // Mono 6.8 can abort (exit code 134) while it stops its socket I/O thread after Main
+            // returns; Environment.Exit ends the process with the code and without that step.
+            Environment.Exit(Run(args));
+            return 0;
+        }
+
+        private static int Run(string[] args)
+        {
             var dir = System.IO.Path.GetDirectoryName(Application.ExecutablePath);
             var settings = Settings.Load(dir);
             var log = new Updater { Dir = settings.ClientDir, Url = settings.UpdateUrl,
