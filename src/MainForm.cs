@@ -573,12 +573,12 @@ namespace ShaolinLauncher
         {
             if (working) return;
             string dir = pathBox.Text.Trim();
-            bool route;
-            string problem = Installer.Check(dir, out route);
+            bool nonEnglish;
+            string problem = Installer.Check(dir, out nonEnglish);
             if (problem != null) { MessageBox.Show(this, problem, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
-            // route signals a path with non-English characters, which needs the user's explicit
-            // consent.
-            if (route && MessageBox.Show(this, "路徑裡有中文或其他非英文字，遊戲可能無法啟動。仍要安裝在這裡嗎？", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
+            // nonEnglish signals a path with non-English characters, which needs the user's
+            // explicit consent.
+            if (nonEnglish && MessageBox.Show(this, "路徑裡有中文或其他非英文字，遊戲可能無法啟動。仍要安裝在這裡嗎？", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
             // The updater's folder and log are moved to the target before preparing, so that
             // installer writes land there.
             dir = Path.GetFullPath(dir);

@@ -29,11 +29,11 @@ namespace ShaolinLauncher
         {
             var dir = System.IO.Path.GetDirectoryName(Application.ExecutablePath);
             var settings = Settings.Load(dir);
-            var log = new Updater { Dir = settings.ClientDir, Url = settings.UpdateUrl,
+            var updater = new Updater { Dir = settings.ClientDir, Url = settings.UpdateUrl,
                 Log = System.IO.Path.Combine(settings.ClientDir, "launcher.log") };
             var probe = Arg(args, "--probe");
             // A probe exits with its own code before the ".old" cleanup and shows no window.
-            if (probe != null) return Probe(settings, log, probe, Array.IndexOf(args, "--start") >= 0);
+            if (probe != null) return Probe(settings, updater, probe, Array.IndexOf(args, "--start") >= 0);
             if (Array.IndexOf(args, "--preview") >= 0)
             {
                 var preview = Arg(args, "--preview") ?? "ready";
@@ -42,7 +42,7 @@ namespace ShaolinLauncher
                 try { SetProcessDPIAware(); } catch (EntryPointNotFoundException) { }
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                Application.Run(new MainForm(settings, log, preview == "install", preview, Arg(args, "--screenshot")));
+                Application.Run(new MainForm(settings, updater, preview == "install", preview, Arg(args, "--screenshot")));
                 return 0;
             }
             // Any failure to delete the leftover ".old" copy is ignored so startup continues.
@@ -53,23 +53,23 @@ namespace ShaolinLauncher
                 try
                 {
                     var target = Arg(args, "--install") ?? "C:\\Games\\Shaolin";
-                    bool full;
-                    var err = Installer.Check(target, out full);
+                    bool nonEnglish;
+                    var err = Installer.Check(target, out nonEnglish);
                     if (err != null) throw new System.IO.IOException(err);
                     if (settings.UpdateUrl.Length == 0) throw new System.IO.IOException("launcher.ini has no update_url");
                     // From here the updater and its log point at the install target; earlier
                     // errors go to the client directory's launcher.log.
-                    log.Dir = System.IO.Path.GetFullPath(target);
-                    log.Log = System.IO.Path.Combine(log.Dir, "launcher.log");
-                    Installer.Prepare(log.Dir, Array.IndexOf(args, "--no-shortcuts") < 0, log);
-                    log.Run(false);
+                    updater.Dir = System.IO.Path.GetFullPath(target);
+                    updater.Log = System.IO.Path.Combine(updater.Dir, "launcher.log");
+                    Installer.Prepare(updater.Dir, Array.IndexOf(args, "--no-shortcuts") < 0, updater);
+                    updater.Run(false);
                     return 0;
                 }
                 catch (Exception ex)
                 {
                     // Exit code 1 tells the caller the install failed; the full exception,
                     // including the stack trace, goes to the log.
-                    log.Write("failed: " + ex);
+                    updater.Write("failed: " + ex);
                     return 1;
                 }
             }
@@ -78,12 +78,12 @@ namespace ShaolinLauncher
                 try
                 {
                     if (settings.UpdateUrl.Length == 0) throw new System.IO.IOException("launcher.ini has no update_url");
-                    log.Run(Array.IndexOf(args, "--repair") >= 0);
+                    updater.Run(Array.IndexOf(args, "--repair") >= 0);
                     return 0;
                 }
                 catch (Exception ex)
                 {
-                    log.Write("failed: " + ex);
+                    updater.Write("failed: " + ex);
                     return 1;
                 }
             }
@@ -93,7 +93,7 @@ namespace ShaolinLauncher
             // The install view appears only when the game is missing and an update URL exists to
             // download from.
             var fresh = !System.IO.File.Exists(settings.GamePath) && settings.UpdateUrl.Length > 0;
-            Application.Run(new MainForm(settings, log, fresh, null, Arg(args, "--screenshot")));
+            Application.Run(new MainForm(settings, updater, fresh, null, Arg(args, "--screenshot")));
             return 0;
         }
 
