@@ -135,15 +135,15 @@ namespace ShaolinLauncher
         {
             var head = new byte[VerMaster];
             ReadFully(s, head, 0, VerMaster);
-            uint lenField   = GetU32(head, 0);
-            uint packedVers = GetU32(head, 4);
-            uint serialField= GetU32(head, 8);
+            uint field1 = GetU32(head, 0);
+            uint field2 = GetU32(head, 4);
+            uint field3 = GetU32(head, 8);
 
             // The first word tells the two reply formats apart.
-            if (lenField == 0x000290E8u)
+            if (field1 == 0x000290E8u)
             {
                 // Recovers the total because field 3 was written as total ^ field 2.
-                uint total = packedVers ^ serialField;
+                uint total = field2 ^ field3;
                 // Below 39 there is no room for header, checksum and trailer. The 1 MiB cap bounds
                 // the allocation.
                 if (total < 39 || total > 1048576)
@@ -156,7 +156,7 @@ namespace ShaolinLauncher
                 // it.
                 ushort serial = (ushort)((buf[total - 2] | (buf[total - 1] << 8)) ^ 0x55);
                 uint key    = Key(serial);
-                uint packed = packedVers ^ key;
+                uint packed = field2 ^ key;
                 int ver     = (int)(packed >> 16);
                 proId       = (int)(packed & 0xffff);
 
@@ -190,15 +190,15 @@ namespace ShaolinLauncher
 
             // In the plain format, field 2 is the total and field 3 is the complement of the extra
             // byte count. For example, 0xFFFFFFFB means 4 extra bytes.
-            uint plainTotal = packedVers;
-            uint extra = ~serialField;
+            uint plainTotal = field2;
+            uint extra = ~field3;
             if (plainTotal < 14 || plainTotal > 1048576 || extra > 64 || 12 + extra + 2 > plainTotal)
                 throw new InvalidDataException("封包長度不正確");
             var plain = new byte[plainTotal];
             Buffer.BlockCopy(head, 0, plain, 0, VerMaster);
             ReadFully(s, plain, VerMaster, (int)plainTotal - VerMaster);
             // The reply code is the first word XOR the extra count.
-            proId = (int)(lenField ^ extra) & 0xffff;
+            proId = (int)(field1 ^ extra) & 0xffff;
             // The body sits after the header and the extra bytes, before the trailer. A total of
             // 30 with 4 extra bytes gives 12 bytes starting at offset 16.
             var body = new byte[plainTotal - 12 - extra - 2];
