@@ -192,7 +192,7 @@ namespace ShaolinLauncher
             // byte count. For example, 0xFFFFFFFB means 4 extra bytes.
             uint plainTotal = field2;
             uint extra = ~field3;
-            if (plainTotal < 14 || plainTotal > 1048576 || extra > 64 || 12 + extra + 2 > plainTotal)
+            if (plainTotal < 14 || plainTotal > 1048576 || extra > 64 || VerMaster + extra + 2 > plainTotal)
                 throw new InvalidDataException("封包長度不正確");
             var plain = new byte[plainTotal];
             Buffer.BlockCopy(head, 0, plain, 0, VerMaster);
@@ -201,7 +201,7 @@ namespace ShaolinLauncher
             proId = (int)(field1 ^ extra) & 0xffff;
             // The body sits after the header and the extra bytes, before the trailer. A total of
             // 30 with 4 extra bytes gives 12 bytes starting at offset 16.
-            var body = new byte[plainTotal - 12 - extra - 2];
+            var body = new byte[plainTotal - VerMaster - extra - 2];
             Buffer.BlockCopy(plain, VerMaster + (int)extra, body, 0, body.Length);
             return body;
         }
