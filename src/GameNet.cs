@@ -52,8 +52,7 @@ namespace ShaolinLauncher
                 byte[] p = Packet.EncodeV2(ver, proId, 1, payload);
                 s.Write(p, 0, p.Length);
 
-                byte[] reply = Packet.Read(s, out replyId);
-                return reply;
+                return Packet.Read(s, out replyId);
             }
         }
 
