@@ -341,7 +341,7 @@ namespace ShaolinLauncher
             else if (server.Jam >= 60) { tone = Palette.Busy; word = "繁忙"; }
             else { tone = Palette.Good; word = "順暢"; }
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            using (System.Drawing.SolidBrush dot = new System.Drawing.SolidBrush(tone)) g.FillEllipse(dot, e.Bounds.X + Px(14), e.Bounds.Y + (e.Bounds.Height - Px(9)) / 2, Px(9), Px(9));
+            using (SolidBrush dot = new SolidBrush(tone)) g.FillEllipse(dot, e.Bounds.X + Px(14), e.Bounds.Y + (e.Bounds.Height - Px(9)) / 2, Px(9), Px(9));
             // The name's width stops 110 px short of the right edge. This leaves room for the load
             // word, which sits 76 px in from the right and is 64 px wide.
             Rectangle nameRect = new Rectangle(e.Bounds.X + Px(32), e.Bounds.Y, e.Bounds.Width - Px(110), e.Bounds.Height);
@@ -416,7 +416,7 @@ namespace ShaolinLauncher
 
         private void Card(Graphics g, Rectangle card, string title, string tag)
         {
-            using (SolidBrush ck = new SolidBrush(Color.FromArgb(235, Palette.Card))) g.FillRectangle(ck, card);
+            using (SolidBrush fill = new SolidBrush(Color.FromArgb(235, Palette.Card))) g.FillRectangle(fill, card);
             using (Pen border = new Pen(Color.FromArgb(70, Palette.Gold))) g.DrawRectangle(border, card);
             DrawText(g, title, FontName, 15, FontStyle.Bold, Palette.GoldLight, card.X + 16, card.Y + 8);
             // A tag that is not one of the fixed labels, such as a single zone's name, is drawn
