@@ -105,9 +105,9 @@ namespace ShaolinLauncher
             int zoneCount = r.I32();
             if (zoneCount != 0)
             {
-                r.I32(); int accounts = r.I32(); r.I32();
-                // Reads accounts + 1 entries, capped at 1024.
-                for (int i = 0; i <= accounts && i < 1024; i++)
+                r.I32(); int count = r.I32(); r.I32();
+                // Reads count + 1 entries, capped at 1024.
+                for (int i = 0; i <= count && i < 1024; i++)
                 {
                     if (r.I32() == 0) continue;      // 旗標為零的伺服器略過
                     raw.Add(r.Bytes());              // 原始名稱位元組，編碼確定後再一起轉換
